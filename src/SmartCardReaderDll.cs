@@ -168,9 +168,8 @@ namespace Torritix.TechHub.Plugins
             nRetCode = WinSCard.SCardGetAttrib(_handleCard, attributeID, pbAttrInfo, ref dwAttrInfoLength);
             if (nRetCode == NoError)
             {
-                // The bytes are decoded as is, so a trailing NUL terminator from the reader stays
-                // in the string.
-                result = Encoding.UTF8.GetString(pbAttrInfo);
+                // The reader's trailing NUL terminator is dropped.
+                result = Encoding.UTF8.GetString(pbAttrInfo).TrimEnd('\0');
             }
             else
             {
