@@ -133,8 +133,10 @@ namespace Torritix.TechHub.Plugins
         public void Disconnect()
         {
             // Disposition 0 leaves the card as it is. This runs even when Connect failed, so it
-            // may be called with an unset or stale handle and only logs the error.
+            // may be called with an unset handle and only logs the error. The handle is cleared so
+            // that the next Connect is not judged by a closed one.
             int returnValue = WinSCard.SCardDisconnect(_handleCard, 0u);
+            _handleCard = IntPtr.Zero;
             if (returnValue != NoError)
             {
                 _log.Error(SmartCardReaderPlugin.ErrorMessage).Debug($"Error: SCardDisconnect failed with 0x{returnValue:X8}.");

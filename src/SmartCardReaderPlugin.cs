@@ -50,8 +50,6 @@ namespace Torritix.TechHub.Plugins
 
             // itemId validation.
             var matchingEntries = smartCardReaderData.Where(scReaderData => scReaderData.ItemId == itemId);
-            // ItemId is built from the device instance ID, so two readers matched to the same
-            // device entry would both be returned here.
             var scReaderDataResult = matchingEntries.Select<SmartCardReaderDataEx, CollectionDatatypeItem<SmartCardReaderData>>(scReaderData =>
               new CollectionDatatypeItem<SmartCardReaderData>(scReaderData.Data, scReaderData.ItemId, scReaderData.CollectionTime)).ToList();
 

@@ -109,10 +109,11 @@ namespace Torritix.TechHub.Plugins
                 foreach (var entryDeviceInformation in smartCardList)
                 {
                     // Matching is by bus reported description only; the first entry with the same
-                    // text wins, so identical readers map to the same device entry.
+                    // text wins and is taken out, so identical readers map to separate device entries.
                     if (String.Equals(entryDeviceInformation.BusReportedDeviceDesc, model, StringComparison.OrdinalIgnoreCase))
                     {
                         deviceInstanceId = entryDeviceInformation.DeviceId;
+                        smartCardList.Remove(entryDeviceInformation);
                         // The bus prefix is the device ID text before the first backslash, e.g.
                         // "USB\VID_..." gives "USB Reader". An ID with no backslash makes IndexOf
                         // return -1 and the range throws, which the catch below turns into null.
