@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace Torritix.TechHub.Plugins
 {
-    [DtpPlugin("{8770d179-a652-49b1-bed3-b2a215bb81fe}", "SmartCard Reader Collector Plugin", "Collect the information of SmartCard Reader")]
+    [DtpPlugin(Id, Name, Description)]
     public class SmartCardReaderPlugin : BaseCollectorPlugin
     {
         private const string Id = "{8770d179-a652-49b1-bed3-b2a215bb81fe}";
