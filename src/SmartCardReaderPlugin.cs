@@ -45,12 +45,12 @@ namespace Torritix.TechHub.Plugins
             // With all items requested every record is returned unfiltered.
             if (itemId.IsAll)
             {
-                return smartCardReaderData.Select<SmartCardReaderDataEx, CollectionDatatypeItem<SmartCardReaderData>>(scReaderData => new CollectionDatatypeItem<SmartCardReaderData>(scReaderData.Data, scReaderData.ItemId, scReaderData.CollectionTime)).ToList();
+                return smartCardReaderData.Select(scReaderData => new CollectionDatatypeItem<SmartCardReaderData>(scReaderData.Data, scReaderData.ItemId, scReaderData.CollectionTime)).ToList();
             }
 
             // itemId validation.
             var matchingEntries = smartCardReaderData.Where(scReaderData => scReaderData.ItemId == itemId);
-            var scReaderDataResult = matchingEntries.Select<SmartCardReaderDataEx, CollectionDatatypeItem<SmartCardReaderData>>(scReaderData =>
+            var scReaderDataResult = matchingEntries.Select(scReaderData =>
               new CollectionDatatypeItem<SmartCardReaderData>(scReaderData.Data, scReaderData.ItemId, scReaderData.CollectionTime)).ToList();
 
             // A specific itemId that matches no reader is treated as a caller error, unlike the
