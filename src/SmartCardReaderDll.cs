@@ -107,16 +107,14 @@ namespace Torritix.TechHub.Plugins
         /// </summary>
         public bool Connect(string readerName)
         {
-            uint outProtocol;
-            int returnValue;
             // Share mode 3 with preferred protocol 0 is a direct connection, which works without a
             // card in the reader.
-            returnValue = WinSCard.SCardConnect(_handleContext,
+            int returnValue = WinSCard.SCardConnect(_handleContext,
                                                                   readerName,
                                                                   3u,
                                                                   0u,
                                                                   out _handleCard,
-                                                                  out outProtocol);
+                                                                  out _);
             if (returnValue != NoError)
             {
                 _log.Error(SmartCardReaderPlugin.ErrorMessage).Debug($"Error: SCardConnect failed with 0x{returnValue:X8}.");
